@@ -1,0 +1,20 @@
+using System.Net.Sockets;
+
+namespace ZenriRio.Launcher.Core.Game;
+
+public static class ServerStatus {
+    public static Task<bool> IsOnlineAsync() => IsOnlineAsync("logon.gameserver.example", 1119);
+
+    public static async Task<bool> IsOnlineAsync(string host, int port, int timeoutMs = 3000) {
+        try {
+            using var client  = new TcpClient();
+            // One token bounds both name resolution and connecting; expiry throws
+            // OperationCanceledException, which reports offline.
+            using var timeout = new CancellationTokenSource(timeoutMs);
+            await client.ConnectAsync(host, port, timeout.Token);
+            return true;
+        } catch (Exception ex) when (ex is SocketException or OperationCanceledException) {
+            return false;
+        }
+    }
+}
