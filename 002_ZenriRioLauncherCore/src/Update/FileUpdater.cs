@@ -118,8 +118,8 @@ public sealed class FileUpdater
                 HttpCompletionOption.ResponseHeadersRead, stall.Token);
             response.EnsureSuccessStatusCode();
 
-            await using var input = await response.Content.ReadAsStreamAsync(stall.Token);
-            await using var output = File.Create(part);
+            using var input = await response.Content.ReadAsStreamAsync(stall.Token);
+            using var output = File.Create(part);
             var buffer = new byte[81920];
             int read;
             while ((read = await input.ReadAsync(buffer, stall.Token)) > 0)

@@ -30,7 +30,7 @@ public static class ObsoletePaths
             }
 
             // The cull is deliberately narrow: only addon folders get removed.
-            if (!string.Equals(Path.GetDirectoryName(full.TrimEnd('\\')), addonsDir.TrimEnd('\\'),
+            if (!string.Equals(Path.GetDirectoryName(full.TrimEnd(Path.DirectorySeparatorChar)), addonsDir.TrimEnd(Path.DirectorySeparatorChar),
                     StringComparison.OrdinalIgnoreCase))
             {
                 Log.Info($"Ignored remove path '{relative}': only addon folders can be removed.");

@@ -15,8 +15,8 @@ public static class PathGuard
             throw new InvalidDataException($"Rejected manifest path '{relative}'.");
 
         // The trailing separator stops root C:\G from accepting the sibling C:\Games.
-        string rootFull = Path.GetFullPath(root).TrimEnd('\\') + '\\';
-        string full = Path.GetFullPath(Path.Combine(rootFull, relative.Replace('/', '\\')));
+        string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        string full = Path.GetFullPath(Path.Combine(rootFull, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException($"Rejected manifest path '{relative}'.");
         return full;
