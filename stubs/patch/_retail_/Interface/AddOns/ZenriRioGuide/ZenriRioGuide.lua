@@ -1,0 +1,2 @@
+-- Stand-in addon served by stubs/server.
+print("ZenriRio Guide loaded")
