@@ -53,7 +53,7 @@ public class SettingsAndGameTests
         }
         finally
         {
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\ZenriRioTests", throwOnMissingSubKey: false);
+            Registry.CurrentUser.DeleteSubKeyTree(keyPath, throwOnMissingSubKey: false);
         }
     }
 }
