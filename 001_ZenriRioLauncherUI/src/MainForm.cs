@@ -873,7 +873,7 @@ internal sealed class MainForm : ChromeForm
       Log.Line += ShowLaunchLine;
       try
       {
-         var cdn = await CdnSelector.SelectAsync(_web, _manifest?.Cdn, CancellationToken.None);
+         var cdn = await CdnPaths.ResolveAsync(_web, _manifest?.Cdn, CancellationToken.None);
          await GameStarter.StartAsync(_gameRoot, _clearCache.Checked, cdn, _session);
          // A successful start closes the launcher.
          Close();
