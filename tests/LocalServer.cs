@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 
+// Tests set process-wide state (MM_TEST_MANIFEST, PATH, the registry), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZenriRio.Launcher.Tests;
 
 /// <summary>An HTTP server on 127.0.0.1 serving fixed bodies by path, byte ranges included.</summary>

@@ -39,7 +39,7 @@ internal sealed class MainForm : ChromeForm
    ];
 
    private readonly string _gameRoot;
-   private readonly string _exePath = Environment.ProcessPath!;
+   private readonly string _exePath = Application.ExecutablePath;
    private readonly LauncherSettings _settings;
    /// <summary>
    /// No client-wide timeout; requests are limited only by the tokens passed to them, since game
@@ -1075,7 +1075,7 @@ internal sealed class MainForm : ChromeForm
       var state = _realm;
       var online = await ServerStatus.IsOnlineAsync();
       // Any answer other than online is shown as maintenance.
-      state.State = online ? RealmState.Online : RealmState.Maintenance;
+      state.State = online ? RealmState.Online : RealmState.Offline;
    }
 
    // --- State UI -----------------------------------------------------------------
