@@ -3,7 +3,7 @@
 // stubs/trust makes its certificate and maps the names. Nothing here is the real service.
 //
 // Usage: dotnet run --project stubs/server [patch folder]
-// Env: ZENRIRIO_PATCH_DIR (default ../patch), ZENRIRIO_STUB_CERTS (default /etc/zenririo-stub).
+// Env: ZENRIRIO_PATCH_DIR (default ../patch), ZENRIRIO_STUB_CERTS (default /etc/zenririo-stub; tickets.json is kept there).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -19,7 +19,12 @@ var patchDir = Path.GetFullPath(args.FirstOrDefault() ?? Environment.GetEnvironm
 var newsDir = Path.GetFullPath("../news");
 var certDir = Environment.GetEnvironmentVariable("ZENRIRIO_STUB_CERTS") ?? "/etc/zenririo-stub";
 var accounts = JsonNode.Parse(File.ReadAllText("../accounts.json")).AsArray();
-var tickets = new ConcurrentDictionary<string, JsonNode>();
+// Tickets kept as ticket -> email beside the certificates, so a saved login outlives a restart.
+var ticketsFile = Path.Combine(certDir, "tickets.json");
+var tickets = new ConcurrentDictionary<string, JsonNode>(!File.Exists(ticketsFile) ? [] :
+    JsonNode.Parse(File.ReadAllText(ticketsFile)).AsObject()
+        .Select(t => KeyValuePair.Create(t.Key, accounts.FirstOrDefault(a => (string)a["email"] == (string)t.Value)))
+        .Where(t => t.Value is not null));
 var cdn = BuildCdn();
 
 var builder = WebApplication.CreateBuilder(args);
@@ -64,7 +69,7 @@ app.MapGet("/wow_patcher/patch_manifest.json", () =>
     return Results.Text(manifest.ToJsonString(), "application/json");
 });
 
-// Sign-in: accounts from stubs/accounts.json, tickets random and kept in memory for this run only.
+// Sign-in: accounts from stubs/accounts.json, tickets random and written to the tickets file.
 app.MapPost("/api/auth/login", (JsonObject body) =>
 {
     var account = accounts.FirstOrDefault(a =>
@@ -73,6 +78,9 @@ app.MapPost("/api/auth/login", (JsonObject body) =>
     if (account is null) return Results.Json(new { error = "Wrong email or password." }, statusCode: 401);
     var ticket = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
     tickets[ticket] = account;
+    lock (tickets)
+        File.WriteAllText(ticketsFile, new JsonObject(tickets.Select(t =>
+            KeyValuePair.Create(t.Key, t.Value["email"].DeepClone()))).ToJsonString());
     return Results.Ok(new { ticket });
 });
 app.MapPost("/api/auth/accounts", (JsonObject body) => tickets.TryGetValue((string)body["ticket"] ?? "", out var account)
