@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows.Forms;
 using ZenriRio.Launcher.Core;
+using ZenriRio.Launcher.Core.Casc;
 using ZenriRio.Launcher.Core.Settings;
 using ZenriRio.Launcher.UI;
 
@@ -88,6 +89,28 @@ public class MainFormTests
             await (Task)Call(form, "RunStartupAsync")!;
             Assert.Equal("RETRY", Field<Control>(form, "_mainButton").Text);
             Assert.StartsWith("Put ZenriRio.exe in your", Field<Label>(form, "_errorText").Text);
+        });
+    }
+
+    [Fact]
+    public void AFailedBackgroundDownloadIsShownAndPlayCanStillStopIt()
+    {
+        using var server = new LocalServer();
+        using var game = new TempDir();
+        var (cdn, settings, _) = PrepareTests.Cdn(server, 0, 2);
+        OnUiThread(async () =>
+        {
+            using var form = new MainForm(game.Path);
+            _ = form.Handle;
+            var service = new PredownloadService(Field<HttpClient>(form, "_web"), game.Path, cdn, settings);
+            Assert.True(await service.LoadAsync(default, new Progress<PredownloadProgress>()));
+            server.Files.Clear();
+            typeof(MainForm).GetField("_predownload", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, service);
+            Call(form, "StartBackgroundDownload");
+            await Field<Task>(form, "_downloadTask").ContinueWith(_ => { });
+            // What Play does first.
+            await (Task)Call(form, "StopDownloadAsync")!;
+            Assert.StartsWith("Downloading the game failed", Field<Label>(form, "_errorText").Text);
         });
     }
 

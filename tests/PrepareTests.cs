@@ -18,7 +18,7 @@ public class PrepareTests
     /// A CDN on a local server: one archive of blobs (tier 0 for the first ones), its download list
     /// and the two configs. Blobs listed in damaged are served with a flipped byte.
     /// </summary>
-    static (CdnEndpoint Cdn, PredownloadSettings Settings, List<(byte[] Blte, byte[] EKey)> Blobs) Cdn(
+    internal static (CdnEndpoint Cdn, PredownloadSettings Settings, List<(byte[] Blte, byte[] EKey)> Blobs) Cdn(
         LocalServer server, int tier0, int tier1, params int[] damaged)
     {
         var blobs = Enumerable.Range(0, tier0 + tier1).Select(i => CascTests.Blob(1000, i)).ToList();

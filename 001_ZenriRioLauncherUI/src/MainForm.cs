@@ -483,8 +483,8 @@ internal sealed class MainForm : ChromeForm
 
    private async Task PrepareGameAsync()
    {
-      // Only one download at a time; if another launcher window is still downloading, skip.
-      if (_manifest?.Predownload is null || IsGameRunning() || !TakeDownloadLock())
+      // Only one download at a time; if this or another launcher window is still downloading, skip.
+      if (_manifest?.Predownload is null || !_downloadTask.IsCompleted || IsGameRunning() || !TakeDownloadLock())
          return;
       try
       {
@@ -527,6 +527,7 @@ internal sealed class MainForm : ChromeForm
       catch (Exception ex)
       {
          Log.Info($"Prepare failed: {ex}");
+         ShowError("Preparing the game failed: " + ex.Message);
       }
    }
 
@@ -641,6 +642,16 @@ internal sealed class MainForm : ChromeForm
          {
             BeginInvoke(() => ShowError("Not enough disk space to download the rest of the game. You can still play."));
          }
+         catch (Exception ex)
+         {
+            // A failed download ends the task normally, so Play, the game watch and closing can await it.
+            Log.Info($"Background download failed: {ex}");
+            BeginInvoke(() =>
+            {
+               _downloadText.Visible = _pauseDownload.Visible = false;
+               ShowError("Downloading the game failed: " + ex.Message);
+            });
+         }
       });
    }
 
@@ -701,6 +712,9 @@ internal sealed class MainForm : ChromeForm
             return;
          await RepairStorageAsync();
          await PrepareGameAsync();
+         // A failed preparation leaves its error showing instead.
+         if (_errorBar.Visible)
+            return;
          _status.Text = "Repair finished";
          _progressText.Text = "";
          _progress.Value = 1;
@@ -712,7 +726,9 @@ internal sealed class MainForm : ChromeForm
       }
       finally
       {
-         SetState(MainButtonState.Play);
+         // A failed update inside the repair has set Retry, which stays.
+         if (_state != MainButtonState.Retry)
+            SetState(MainButtonState.Play);
       }
    }
 
@@ -745,8 +761,15 @@ internal sealed class MainForm : ChromeForm
          storage = new CascStorage(LauncherPaths.DataFolder(_gameRoot));
       }
 
-      var removed = await RepairService.VerifyAsync(storage, progress, CancellationToken.None);
-      storage.Close();
+      int removed;
+      try
+      {
+         removed = await RepairService.VerifyAsync(storage, progress, CancellationToken.None);
+      }
+      finally
+      {
+         storage.Close();
+      }
       Log.Info($"Repair removed {removed} damaged entries.");
    }
 
