@@ -36,6 +36,28 @@ public class CascTests
     }
 
     [Fact]
+    public void KeysCanBeReadWhileAnotherThreadCommits()
+    {
+        using var dir = new TempDir();
+        var storage = new CascStorage(dir.Path);
+        var writer = Task.Run(() =>
+        {
+            for (int i = 0; i < 1000; i++)
+            {
+                var (blte, ekey) = Blob(16, i);
+                storage.Add(ekey, blte);
+                if (i % 100 == 99)
+                    storage.Commit();
+            }
+        });
+        while (!writer.IsCompleted)
+            Assert.True(storage.Keys.Count <= storage.Count);
+        writer.Wait();
+        Assert.Equal(1000, storage.Count);
+        storage.Close();
+    }
+
+    [Fact]
     public void StorageWritesPastTheHighestArchive()
     {
         using var dir = new TempDir();

@@ -20,6 +20,7 @@ public static class Log
             // Opening again disposes the earlier writer first, so the earlier file's handle is not
             // held open.
             _writer?.Dispose();
+            _writer = null;
             try
             {
                 // append: false starts a fresh log on every Open; AutoFlush puts each line on disk

@@ -62,10 +62,12 @@ public sealed class CascStorage
     public long PendingBytes { get; private set; }
 
     /// <summary>Logical objects: entries whose content is actually present (membership receipts count none).</summary>
-    public int Count => _buckets.Sum(b => b.Values.Count(l => l.Size > HeaderSize));
+    public int Count { get { lock (_gate) return _buckets.Sum(b => b.Values.Count(l => l.Size > HeaderSize)); } }
     /// <summary>Keys whose content is actually present in this store.</summary>
     public IReadOnlyCollection<CascKey> Keys
-        => _buckets.SelectMany(b => b.Where(e => e.Value.Size > HeaderSize).Select(e => e.Key)).ToList();
+    {
+        get { lock (_gate) return _buckets.SelectMany(b => b.Where(e => e.Value.Size > HeaderSize).Select(e => e.Key)).ToList(); }
+    }
     /// <summary>Logical membership: content actually present in this store.</summary>
     public bool Contains(CascKey key)
     {
