@@ -10,7 +10,6 @@ using ZenriRio.Launcher.Core.Patching;
 using ZenriRio.Launcher.Core.Settings;
 using ZenriRio.Launcher.Core.Update;
 using ZenriRio.Launcher.UI.Drawing;
-using Environment = System.Environment;
 
 namespace ZenriRio.Launcher.UI;
 
@@ -1095,10 +1094,9 @@ internal sealed class MainForm : ChromeForm
 
    private async Task RefreshServerStatusAsync()
    {
-      var state = _realm;
       var online = await ServerStatus.IsOnlineAsync();
       // Any answer other than online is shown as maintenance.
-      state.State = online ? RealmState.Online : RealmState.Offline;
+      _realm.State = online ? RealmState.Online : RealmState.Offline;
    }
 
    // --- State UI -----------------------------------------------------------------
