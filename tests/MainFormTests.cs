@@ -18,9 +18,18 @@ public class MainFormTests
         var ready = new TaskCompletionSource<SynchronizationContext>();
         var thread = new Thread(() =>
         {
-            var context = new WindowsFormsSynchronizationContext();
-            SynchronizationContext.SetSynchronizationContext(context);
-            ready.SetResult(context);
+            // Without a display this throws; the tests then fail instead of waiting for ever.
+            try
+            {
+                var context = new WindowsFormsSynchronizationContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                ready.SetResult(context);
+            }
+            catch (Exception e)
+            {
+                ready.SetException(e);
+                return;
+            }
             Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
@@ -110,6 +119,8 @@ public class MainFormTests
             await Field<Task>(form, "_downloadTask").ContinueWith(_ => { });
             // What Play does first.
             await (Task)Call(form, "StopDownloadAsync")!;
+            // Runs what the failed download posted with BeginInvoke.
+            Application.DoEvents();
             Assert.StartsWith("Downloading the game failed", Field<Label>(form, "_errorText").Text);
         });
     }
